@@ -261,7 +261,7 @@ namespace AdminMenuButtonPositionFix
         new Type[] { typeof(string), typeof(Action), typeof(Transform), typeof(Vector2) })]
     internal static class AdminMenuButtonRepositionPatch
     {
-        // Fallback if the Main Menu button can't be found to measure against.
+        // The Mods button's y; the admin button goes halfway between it and Main Menu.
         private const float ModsButtonY = 65f;
         // Used when the parent has no Main Menu button; it equals the position Build requests.
         private const float FallbackY = 94f;
