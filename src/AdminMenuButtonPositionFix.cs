@@ -96,11 +96,10 @@ internal static class AdminButton {
                     object? capability = caps is not null && caps.IsEnum && Enum.IsDefined(caps, "AdminMenu")
                         ? Enum.Parse(caps, "AdminMenu") : null;
                     if (may is not null && hostAllows is not null && capability is not null) {
-                        object capArg = capability;
                         // Both checks must pass: the host's AdminMenu setting, then this client's
                         // AdminMenu capability. The enum value is boxed once and reused for each
                         // call.
-                        _moderatorMay = () => (bool)hostAllows.Invoke(null, null)! && (bool)may.Invoke(null, new object[] { capArg })!;
+                        _moderatorMay = () => (bool)hostAllows.Invoke(null, null)! && (bool)may.Invoke(null, new object[] { capability })!;
                         Plugin.Log.LogInfo("SharePermissions found: moderators allowed the admin menu get the Admin Menu button too.");
                     } else {
                         Plugin.Log.LogWarning("SharePermissions is installed, but its moderator check wasn't found on this version; the Admin Menu button stays host-only.");
@@ -197,12 +196,12 @@ internal static class AdminMenuButtonRepositionPatch
         if (text != "Admin Menu") return;
 
         float y = FallbackY;
-        float? modsY = FindSiblingY(parent, "Menu Button - Main Menu");
-        if (modsY is not null) {
+        float? mainY = FindSiblingY(parent, "Menu Button - Main Menu");
+        if (mainY is not null) {
             // The first term is a fixed Mods height and the second is the measured Main Menu
             // height. For example, a measured Main Menu y of 123 gives (65 + 123) / 2 = 94, which
             // matches FallbackY.
-            y = (ModsButtonY + modsY.Value) / 2f; // midway between Mods and Main Menu
+            y = (ModsButtonY + mainY.Value) / 2f; // midway between Mods and Main Menu
         } else {
             Plugin.Log.LogWarning("Couldn't find Main Menu button to measure against; using fallback position.");
         }
@@ -344,18 +343,18 @@ internal static class EscMenuRelayoutPatch
         _loggedDiagnostics = true;
 
         Transform parent = page.mainMenuRectTransform!.transform.parent;
-        var sb = new List<string>();
+        var lines = new List<string>();
         for (int i = 0; i < parent.childCount; i++) {
             Transform child = parent.GetChild(i);
             if (child.TryGetComponent<MenuButton>(out MenuButton button)) {
                 Vector3 p = child.localPosition;
-                sb.Add($"'{child.name}' ({p.x:0.#}, {p.y:0.#})"
+                lines.Add($"'{child.name}' ({p.x:0.#}, {p.y:0.#})"
                     + (vanilla.Contains(button) ? " vanilla" : "")
                     + (child.gameObject.activeInHierarchy ? "" : " inactive"));
             }
         }
 
-        Plugin.Log.LogInfo($"Pause menu column {topY:0.#} to {bottomY:0.#}, main menu x={page.mainMenuRectTransform!.transform.localPosition.x:0.#}. Buttons: " + string.Join("; ", sb));
+        Plugin.Log.LogInfo($"Pause menu column {topY:0.#} to {bottomY:0.#}, main menu x={page.mainMenuRectTransform!.transform.localPosition.x:0.#}. Buttons: " + string.Join("; ", lines));
     }
 
     private static AccessTools.FieldRef<MenuButton, Vector2>? OriginalPosition()
